@@ -83,6 +83,7 @@ namespace Scratch.WinForm
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            this.FormClosing -= MainForm_FormClosing;
             this.Hide();
             localWeb.StopListen();
             if (chromeBrowser != null)

@@ -36,6 +36,14 @@ namespace Scratch.WinForm
             var file = new FileInfo(Application.StartupPath + "\\LogWriterConfig.xml");
             log4net.Config.XmlConfigurator.Configure(file);
             LogWriter.Default.WriteInfo("Scratch started.");
+            LogWriter.Default.DeleteLog();
+            #endregion
+
+            #region 检查更新
+            if (CheckUpdate(out string DownloadUrl))
+            {
+                StartAutoUpdate(DownloadUrl);
+            }
             #endregion
 
 

@@ -142,7 +142,7 @@ namespace Scratch.WinForm
                 {
                     //开新线程避免阻塞当前线程
                     string destFileName = ScratchForm.saveFileDialog.FileName;
-                    LastSaveDirectory = destFileName.Substring(0, destFileName.LastIndexOf('\\'));
+                    LastSaveDirectory = Path.GetDirectoryName(destFileName);
                     Task.Run(() =>
                     {
                         task1.Wait();

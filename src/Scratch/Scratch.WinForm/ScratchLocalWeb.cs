@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -111,6 +112,10 @@ namespace Scratch.WinForm
             {
                 LogWriter.Default.WriteError("TaskProc", ex);
             }
+            finally
+            {
+                ((HttpListenerContext)obj).Response.Close();
+            }
         }
 
         public int Port { get; private set; }
@@ -157,20 +162,27 @@ namespace Scratch.WinForm
             }
             if (!File.Exists(fileName))
             {
-                string downloadUrl = string.Format(url, Name, Ext);
-                HttpWebRequest webReqGET = (HttpWebRequest)WebRequest.Create(downloadUrl);
-                using (Stream s = webReqGET.GetResponse().GetResponseStream())
+                try
                 {
-                    using (FileStream filestream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write))
+                    string downloadUrl = string.Format(url, Name, Ext);
+                    HttpWebRequest webReqGET = (HttpWebRequest)WebRequest.Create(downloadUrl);
+                    using (Stream s = webReqGET.GetResponse().GetResponseStream())
                     {
-                        byte[] data = new byte[512];
-                        int size = 0;
-                        while ((size = s.Read(data, 0, data.Length)) > 0)
+                        using (FileStream filestream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write))
                         {
-                            filestream.Write(data, 0, size);
+                            byte[] data = new byte[512];
+                            int size = 0;
+                            while ((size = s.Read(data, 0, data.Length)) > 0)
+                            {
+                                filestream.Write(data, 0, size);
+                            }
+                            filestream.Flush();
                         }
-                        filestream.Flush();
                     }
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.Default.WriteError("GetFileName", ex);
                 }
             }
 
@@ -236,7 +248,6 @@ namespace Scratch.WinForm
                 {
                     break;
                 }
-                port++;
             }
             return port;
         }
@@ -244,7 +255,7 @@ namespace Scratch.WinForm
 
 
         private HttpListener listener;
-        private const string url = "https://assets.example/ImgDownload/Index?id={0}&ext={1}";
+        private string url = ConfigurationManager.AppSettings["AssetDownloadUrl"];
         private string RootPath = string.Empty;
         private Task task;
         private CancellationTokenSource tokenSource;

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace Scratch.WinForm.Tests
+{
+    public class LocalWebTests : IClassFixture<AssetServerFixture>
+    {
+        readonly AssetServerFixture assets;
+        readonly string dir = TestProgram.NewFolder();
+        readonly string root;
+        readonly ScratchLocalWeb web;
+
+        public LocalWebTests(AssetServerFixture assets)
+        {
+            this.assets = assets;
+            root = Path.Combine(dir, "Scratch");
+            Directory.CreateDirectory(Path.Combine(root, "css"));
+            Directory.CreateDirectory(Path.Combine(root, "static", "assets"));
+            File.WriteAllText(Path.Combine(root, "css", "a.css"), "body{}");
+            web = new ScratchLocalWeb(string.Format("{0}\\Scratch\\", dir));
+            web.StartListen();
+        }
+
+        [Fact]
+        public void Serves_ByNameAndById_AndKeepsAssetFetchedFromAssetServer()
+        {
+            foreach (string path in new[] { "css/a.css", "?id=a&ext=css" })
+            {
+                var css = TestProgram.Get(web.WebSiteUrl + path);
+                Assert.Equal(200, css.Status);
+                Assert.Equal("text/css", css.ContentType);
+                Assert.Equal("*", css.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("body{}", Encoding.UTF8.GetString(css.Body));
+            }
+
+            byte[] png = { 137, 80, 78, 71 };
+            File.WriteAllBytes(Path.Combine(assets.Folder, "b.png"), png);
+            var asset = TestProgram.Get(web.WebSiteUrl + "b.png");
+            Assert.Equal(200, asset.Status);
+            Assert.Equal("image/png", asset.ContentType);
+            Assert.Equal(png, asset.Body);
+            Assert.Equal(png, File.ReadAllBytes(Path.Combine(root, "static", "assets", "b.png")));
+        }
+
+        [Fact]
+        public void Answers404_ForNoExtensionMissingFileAndNameOutsideFolder()
+        {
+            File.WriteAllText(Path.Combine(dir, "x.txt"), "outside");
+
+            Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "nothing").Status);
+            Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "zz.png").Status);
+            Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "?id=" + Uri.EscapeDataString("..\\..\\..\\x") + "&ext=txt").Status);
+        }
+
+        [Fact]
+        public void Port_IsFirstFreeOneFrom14119()
+        {
+            Assert.True(web.Port >= 14119);
+            Assert.Equal(web.Port + 1, new ScratchLocalWeb(root).Port);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using CefSharp;
+using Xunit;
+
+namespace Scratch.WinForm.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_OpensVersionedWindowWithBrowserBridgeAndLocalWeb()
+        {
+            string oldLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd") + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(oldLog));
+            File.WriteAllText(oldLog, "old");
+
+            TestProgram.Run(form =>
+            {
+                Version version = typeof(MainForm).Assembly.GetName().Version;
+                Assert.Equal($"示例区趣味编程平台  版本号：{version.Major}.{version.Minor}.{version.Build}", form.Text);
+                Assert.NotNull(form.Icon);
+                Assert.Equal(Application.StartupPath + "\\Scratch\\index.html", form.chromeBrowser.Text);
+                string localUrl = TestProgram.Page(form).getLocalUrl();
+                var index = TestProgram.Get(localUrl.Replace("img.html", "index.html"));
+                Assert.Equal(200, index.Status);
+                Assert.Equal("text/html", index.ContentType);
+            });
+            Assert.Contains("INFO  Logger - Scratch started.", LogWriterTests.ReadToday());
+            Assert.False(File.Exists(oldLog));
+        }
+
+        [Fact]
+        public void Close_DoesClosingWorkOnceAndEndsMessageLoop()
+        {
+            MainForm closed = null;
+            TestProgram.Run(form => closed = form);
+            Assert.False(closed.Visible);
+            Assert.True(closed.chromeBrowser.IsDisposed);
+            Assert.False(Cef.IsInitialized);
+        }
+    }
+}

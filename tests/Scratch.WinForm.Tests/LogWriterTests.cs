@@ -43,18 +43,5 @@ namespace Scratch.WinForm.Tests
             Assert.Contains("FATAL Logger - fatal " + id, text);
             Assert.Contains("ERROR Scratch.WinForm.Tests.LogWriterTests - SqlParameter:\t@Name\tbob" + Environment.NewLine + "SqlParameter:\t@Id\t7" + Environment.NewLine, text);
         }
-
-        [Fact]
-        public void DeleteLog_RemovesFilesOlderThan30Days_KeepsToday()
-        {
-            LogWriter.Default.WriteInfo("today");
-            string old = Path.Combine(LogFolder, DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd") + ".log");
-            File.WriteAllText(old, "old");
-
-            LogWriter.Default.DeleteLog();
-
-            Assert.False(File.Exists(old));
-            Assert.Contains("today", ReadToday());
-        }
     }
 }

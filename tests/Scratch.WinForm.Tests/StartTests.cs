@@ -26,6 +26,7 @@ namespace Scratch.WinForm.Tests
                 Assert.Equal(200, index.Status);
                 Assert.Equal("text/html", index.ContentType);
             });
+            // 当天的日志保留，31 天前的删除
             Assert.Contains("INFO  Logger - Scratch started.", LogWriterTests.ReadToday());
             Assert.False(File.Exists(oldLog));
         }

@@ -1,12 +1,12 @@
 // 替身：CefSharp.WinForms 的 ChromiumWebBrowser 控件。
-// 不加载页面，只把地址显示为文字，并按名称保存注册给页面的 JS 对象，供调用方（页面的替身）取用。
+// 不加载页面，只把地址显示为文字（Label），并按名称保存注册给页面的 JS 对象，供调用方（页面的替身）取用。
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace CefSharp.WinForms
 {
-    public class ChromiumWebBrowser : Control
+    public class ChromiumWebBrowser : Label
     {
         /// <summary>
         /// 已注册给页面的 JS 对象，按名称保存

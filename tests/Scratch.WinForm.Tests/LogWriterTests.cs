@@ -7,7 +7,7 @@ namespace Scratch.WinForm.Tests
 {
     public class LogWriterTests
     {
-        static readonly string LogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+        public static readonly string LogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
 
         public LogWriterTests()
         {

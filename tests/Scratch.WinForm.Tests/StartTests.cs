@@ -11,8 +11,8 @@ namespace Scratch.WinForm.Tests
         [Fact]
         public void Start_OpensVersionedWindowWithBrowserBridgeAndLocalWeb()
         {
-            string oldLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd") + ".log");
-            Directory.CreateDirectory(Path.GetDirectoryName(oldLog));
+            string oldLog = Path.Combine(LogWriterTests.LogFolder, DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd") + ".log");
+            Directory.CreateDirectory(LogWriterTests.LogFolder);
             File.WriteAllText(oldLog, "old");
 
             TestProgram.Run(form =>

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -52,6 +55,28 @@ namespace Scratch.WinForm.Tests
             Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "nothing").Status);
             Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "zz.png").Status);
             Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "?id=" + Uri.EscapeDataString("..\\..\\..\\x") + "&ext=txt").Status);
+        }
+
+        [Fact]
+        public void Answers404_AndKeepsNothing_WhenAssetDownloadBreaksMidway()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            server.BeginAcceptTcpClient(ar =>
+            {
+                using (TcpClient client = server.EndAcceptTcpClient(ar))
+                {
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: close\r\n\r\nABCD");
+                    client.GetStream().Read(new byte[4096], 0, 4096);
+                    client.GetStream().Write(head, 0, head.Length);
+                }
+            }, null);
+            typeof(ScratchLocalWeb).GetField("url", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(web, $"http://localhost:{((IPEndPoint)server.LocalEndpoint).Port}/{{0}}.{{1}}");
+
+            Assert.Equal(404, TestProgram.Get(web.WebSiteUrl + "c.png").Status);
+            Assert.Empty(Directory.GetFiles(Path.Combine(root, "static", "assets")));
+            server.Stop();
         }
 
         [Fact]

@@ -35,8 +35,15 @@ namespace Scratch.WinForm.Tests
         public void Close_DoesClosingWorkOnceAndEndsMessageLoop()
         {
             MainForm closed = null;
-            TestProgram.Run(form => closed = form);
+            int port = 0;
+            TestProgram.Run(form =>
+            {
+                closed = form;
+                port = new Uri(TestProgram.Page(form).getLocalUrl()).Port;
+            });
             Assert.False(closed.Visible);
+            // 本地网站已停止并释放端口
+            Assert.Equal(port, new ScratchLocalWeb(TestProgram.NewFolder() + "\\").Port);
             Assert.True(closed.chromeBrowser.IsDisposed);
             Assert.False(Cef.IsInitialized);
         }

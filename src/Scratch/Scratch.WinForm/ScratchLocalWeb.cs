@@ -54,7 +54,17 @@ namespace Scratch.WinForm
             {
                 while (!token.IsCancellationRequested)
                 {
-                    HttpListenerContext context = listener.GetContext();
+                    //等待请求时也响应取消，以便停止并关闭监听
+                    Task<HttpListenerContext> getContext = listener.GetContextAsync();
+                    try
+                    {
+                        getContext.Wait(token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
+                    HttpListenerContext context = getContext.Result;
 
                     ThreadPool.QueueUserWorkItem(new WaitCallback(TaskProc), context);
                 }
@@ -162,13 +172,16 @@ namespace Scratch.WinForm
             }
             if (!File.Exists(fileName))
             {
+                //先下载到临时文件，完整后再改名，不完整的文件不会被当作资源
+                string tempFileName = fileName + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 try
                 {
                     string downloadUrl = string.Format(url, Name, Ext);
                     HttpWebRequest webReqGET = (HttpWebRequest)WebRequest.Create(downloadUrl);
-                    using (Stream s = webReqGET.GetResponse().GetResponseStream())
+                    WebResponse webResponse = webReqGET.GetResponse();
+                    using (Stream s = webResponse.GetResponseStream())
                     {
-                        using (FileStream filestream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write))
+                        using (FileStream filestream = new FileStream(tempFileName, FileMode.OpenOrCreate, FileAccess.Write))
                         {
                             byte[] data = new byte[512];
                             int size = 0;
@@ -177,12 +190,21 @@ namespace Scratch.WinForm
                                 filestream.Write(data, 0, size);
                             }
                             filestream.Flush();
+                            if (webResponse.ContentLength >= 0 && filestream.Length != webResponse.ContentLength)
+                            {
+                                throw new IOException("资源下载不完整：" + downloadUrl);
+                            }
                         }
                     }
+                    File.Move(tempFileName, fileName);
                 }
                 catch (Exception ex)
                 {
                     LogWriter.Default.WriteError("GetFileName", ex);
+                }
+                finally
+                {
+                    File.Delete(tempFileName);
                 }
             }
 

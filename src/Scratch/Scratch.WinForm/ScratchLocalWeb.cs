@@ -30,7 +30,7 @@ namespace Scratch.WinForm
                 LogWriter.Default.WriteError("Windows xp sp2 or server 2003 is required to use the HttpListener class");
                 throw new Exception("当前操作系统暂不支持，请将操作系统升级到Windows XP SP3及以上。");
             }
-            Port = GetOccupedPort();
+            Port = GetUnoccupiedPort();
             listener = new HttpListener();
             listener.Prefixes.Add(WebSiteUrl);
         }
@@ -239,10 +239,10 @@ namespace Scratch.WinForm
         private byte[] FileToByte(string FileName)
         {
             //获得文件的输入流 
-            using (FileStream onSteam = new FileStream(FileName, FileMode.Open, FileAccess.Read))
+            using (FileStream fileStream = new FileStream(FileName, FileMode.Open, FileAccess.Read))
             {
                 //创建一个与此流相关联的BinaryReader对象
-                BinaryReader sReader = new BinaryReader(onSteam);
+                BinaryReader sReader = new BinaryReader(fileStream);
                 sReader.BaseStream.Seek(0, SeekOrigin.Begin);
                 //将二进制读取器中的当前字节序列读入到给定的字节数组中。
                 byte[] buf = sReader.ReadBytes((int)sReader.BaseStream.Length);
@@ -255,7 +255,7 @@ namespace Scratch.WinForm
         /// </summary>
         /// <param name="port"></param>
         /// <returns></returns>
-        private int GetOccupedPort(int port = 14119)
+        private int GetUnoccupiedPort(int port = 14119)
         {
             System.Net.NetworkInformation.IPGlobalProperties iPGlobalProperties = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
             var ipendpoints = iPGlobalProperties.GetActiveTcpListeners();

@@ -86,7 +86,7 @@ namespace Scratch.WinForm
 
             string sourceFileName = dir + ProjectGuid + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".sb3";
 
-            task1 = Task.Run(() =>
+            saveTempFileTask = Task.Run(() =>
             {
                 using (FileStream fs = new FileStream(sourceFileName, FileMode.Create))
                 {
@@ -145,7 +145,7 @@ namespace Scratch.WinForm
                     LastSaveDirectory = Path.GetDirectoryName(destFileName);
                     Task.Run(() =>
                     {
-                        task1.Wait();
+                        saveTempFileTask.Wait();
                         File.Copy(sourceFileName, destFileName, true);
                     });
                 }
@@ -174,7 +174,7 @@ namespace Scratch.WinForm
             ConfigurationManager.RefreshSection("appSettings");
         }
 
-        Task task1;
+        Task saveTempFileTask;
 
         /// <summary>
         /// 本地WEB调用地址

@@ -112,14 +112,14 @@ namespace Scratch.WinForm
         /// </summary>
         /// <param name="type"></param>
         /// <param name="exception"></param>
-        /// <param name="LoginUser"></param>
+        /// <param name="sqlParameters"></param>
         /// <param name="types"></param>
-        public void WriteError(Type type, Exception exception, SqlParameter[] LoginUser, params object[] types)
+        public void WriteError(Type type, Exception exception, SqlParameter[] sqlParameters, params object[] types)
         {
             log4net.ILog l = log4net.LogManager.GetLogger(type);
             var sb = new StringBuilder();
-            if (LoginUser != null)
-                foreach (SqlParameter item in LoginUser)
+            if (sqlParameters != null)
+                foreach (SqlParameter item in sqlParameters)
                 {
                     sb.AppendFormat("SqlParameter:\t{0}\t{1}", item.ParameterName, item.Value);
                     sb.AppendLine();

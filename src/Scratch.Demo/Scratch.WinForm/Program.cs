@@ -68,13 +68,12 @@ namespace Scratch.WinForm
             try
             {
 
-                WebClient wvc = new WebClient();
-                Stream s = wvc.OpenRead(CheckUpdateUrl);
+                WebClient webClient = new WebClient();
+                Stream s = webClient.OpenRead(CheckUpdateUrl);
                 XmlDocument xml = new XmlDocument();
                 xml.XmlResolver = null;
                 xml.Load(s);
                 XmlNode update = xml.SelectSingleNode("Update");
-                string DownloadFilePath = string.Empty;
                 foreach (XmlNode item in update)
                 {
                     if (item.Name == "Soft" && item.Attributes["Name"].Value.ToLower() == SoftName.ToLower())
@@ -143,7 +142,7 @@ namespace Scratch.WinForm
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = AutoUpdateFilePath;
             psi.Arguments = DownloadUrl;//传入的参数就是下载地址
-            Process p = Process.Start(psi);
+            Process.Start(psi);
         }
 
 

@@ -66,9 +66,9 @@ namespace Scratch.WinForm.Tests
             {
                 using (TcpClient client = server.EndAcceptTcpClient(ar))
                 {
-                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: close\r\n\r\nABCD");
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: close\r\n\r\nABCD");
                     client.GetStream().Read(new byte[4096], 0, 4096);
-                    client.GetStream().Write(head, 0, head.Length);
+                    client.GetStream().Write(reply, 0, reply.Length);
                 }
             }, null);
             typeof(ScratchLocalWeb).GetField("url", BindingFlags.NonPublic | BindingFlags.Instance)

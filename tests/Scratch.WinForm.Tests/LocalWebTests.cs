@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -82,8 +85,16 @@ namespace Scratch.WinForm.Tests
         [Fact]
         public void Port_IsFirstFreeOneFrom14119()
         {
-            Assert.True(web.Port >= 14119);
-            Assert.Equal(web.Port + 1, new ScratchLocalWeb(root).Port);
+            // 系统所列的端口都算占用（Mono 也列出 TIME_WAIT 的连接）；占住端口，直到第一个空闲端口前有奇数个占用端口，多跳一个端口就会越过它
+            List<TcpListener> held = new List<TcpListener>();
+            int free;
+            while ((free = Enumerable.Range(14119, 1000).Except(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(t => t.Port)).First()) % 2 == 14119 % 2)
+            {
+                held.Add(new TcpListener(IPAddress.Loopback, free));
+                held.Last().Start();
+            }
+            Assert.Equal(free, new ScratchLocalWeb(root).Port);
+            held.ForEach(l => l.Stop());
         }
     }
 }
